@@ -47,7 +47,7 @@ namespace OngoIntegration
 
         private string getComFromConfig()
         {
-            Configuration rootwebconfig1 = ConfigurationManager.OpenMappedMachineConfiguration(new ConfigurationFileMap(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\" + "OngoIntegration.config"));
+            Configuration rootwebconfig1 = ConfigurationManager.OpenMappedMachineConfiguration(new ConfigurationFileMap(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "OngoIntegration.config")));
             KeyValueConfigurationCollection appSettings = rootwebconfig1.AppSettings.Settings;
             string portNo = appSettings["portNo"].Value;
             return portNo;

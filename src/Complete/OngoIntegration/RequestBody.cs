@@ -16,7 +16,7 @@ namespace OngoIntegration
         public RequestBody(string prdName, string amt, string transtype, string invoiceNo, string refundId, Boolean IsUI)
         {
             productname = prdName;
-            amount = (double.Parse(amt) * 100).ToString();
+            amount = (double.Parse(amt) * 100).ToString("G15");
             transType = transtype;
             this.invoiceNo = invoiceNo;
             this.refundId = refundId;
