@@ -16,9 +16,10 @@ namespace payConnectDatalayer
 
         public void info(string msg)
         {
+            DateTime now = DateTime.Now;
             string logDir = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Logs");
             Directory.CreateDirectory(logDir);
-            File.AppendAllText(Path.Combine(logDir, logName + "_" + DateTime.Now.ToString("yyyyMMdd") + ".log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " : " + msg + Environment.NewLine);
+            File.AppendAllText(Path.Combine(logDir, logName + "_" + now.ToString("yyyyMMdd") + ".log"), now.ToString("yyyy-MM-dd HH:mm:ss") + " : " + msg + Environment.NewLine);
         }
     }
 }
