@@ -4,7 +4,8 @@
 It opens a pseudo-terminal, links its device at the path given as the argument, prints that path and answers
 each <STXN>type|fields<ETXN> request with one <STXN>answer<ETXN>. Every card is the same test card and every
 sale is approved; it remembers the sales for refunds, lookups (type 8) and the settlement reports.
-It runs until it is ended (Ctrl+C or a kill).
+It runs until it is ended (Ctrl+C or a kill). With a second argument, SECONDS, it sends each answer in two parts
+that many seconds apart, as a slow line can.
 """
 import datetime, itertools, os, pty, random, signal, sys, time, tty
 
@@ -49,6 +50,7 @@ def answer(request):
 
 def main():
     link = sys.argv[1]
+    pause = float(sys.argv[2]) if len(sys.argv) > 2 else 0
     master, slave = pty.openpty()
     tty.setraw(slave)
     if os.path.lexists(link):
@@ -63,7 +65,12 @@ def main():
             while b"<ETXN>" in pending:
                 request, _, pending = pending.partition(b"<ETXN>")
                 request = request.decode("ascii", "replace").split("<STXN>")[-1]
-                os.write(master, ("<STXN>" + answer(request) + "<ETXN>").encode("ascii"))
+                reply = ("<STXN>" + answer(request) + "<ETXN>").encode("ascii")
+                if pause:
+                    os.write(master, reply[:len(reply) // 2])
+                    time.sleep(pause)
+                    reply = reply[len(reply) // 2:]
+                os.write(master, reply)
     except KeyboardInterrupt:
         pass
     finally:

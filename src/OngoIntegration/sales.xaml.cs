@@ -6,6 +6,7 @@ using System.Windows.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Globalization;
 using System.Threading;
 
 namespace OngoIntegration
@@ -93,7 +94,7 @@ namespace OngoIntegration
             switch (requestBody.transType)
             {
                 case "2":
-                    txtamount.Text = string.Format("{0:0.00}", Convert.ToDouble(requestBody.amount) / 100);
+                    txtamount.Text = string.Format("{0:0.00}", Convert.ToDouble(requestBody.amount, CultureInfo.InvariantCulture) / 100);
                     lblAmount.Text = amountlbl[0];
                     btnPay.Content = paybtnlbl[0];
                     break;

@@ -6,15 +6,20 @@ using Xunit;
 
 namespace OngoIntegration.Tests
 {
-    // The stand-in terminal (stubs/ongo_device.py) on a pseudo-terminal, for the tests of one class.
+    // The stand-in terminal (stubs/ongo_device.py) on a pseudo-terminal, for the tests of one class or one test.
     public class OngoDevice : IDisposable
     {
         public readonly string Port = Path.Combine(Path.GetTempPath(), "ongo-device-" + Environment.ProcessId);
         private readonly Process device;
 
-        public OngoDevice()
+        public OngoDevice() : this("0")
         {
-            device = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, "ongo_device.py"), Port }, RedirectStandardOutput = true });
+        }
+
+        // pause: the seconds between the two parts of each answer.
+        internal OngoDevice(string pause)
+        {
+            device = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, "ongo_device.py"), Port, pause }, RedirectStandardOutput = true });
             device.StandardOutput.ReadLine();
         }
 
@@ -82,6 +87,36 @@ namespace OngoIntegration.Tests
             Assert.Equal("failure", (string)answer["status"]);
             Assert.Equal("Check ONGO Device", (string)answer["reason"]);
             Assert.Equal("TRANSACTION FAILED", (string)answer["message"]["error"]);
+        }
+    }
+
+    // Answers that come in two parts, as on a slow line.
+    public class SlowLineTests
+    {
+        private static JObject Sale(string pause, string invoice)
+        {
+            using (OngoDevice device = new OngoDevice(pause))
+            {
+                Caller.SetPort(device.Port);
+                return Caller.Perform(Caller.Input("1.15", "2", invoice));
+            }
+        }
+
+        [Fact]
+        public void AnswerInTwoPartsIsReadWhole()
+        {
+            JObject sale = Sale("6", "INV300");
+            Assert.Equal("success", (string)sale["status"]);
+            Assert.Equal("INV300", (string)sale["message"]["INVOICE_NO"]);
+        }
+
+        // Takes the whole wait for the terminal: 21 x 5 s.
+        [Fact]
+        public void AnswerThatNeverEndsFailsAfterTheWait()
+        {
+            JObject sale = Sale("1000", "INV301");
+            Assert.Equal("failure", (string)sale["status"]);
+            Assert.Equal("Response not yet received from ONGO device", (string)sale["reason"]);
         }
     }
 }

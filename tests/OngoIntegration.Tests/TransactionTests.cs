@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -31,11 +32,29 @@ namespace OngoIntegration.Tests
         }
 
         [Fact]
-        public void SaleOf115IsSentAs115()
+        public void SaleOf115IsSentAs115InAnyCulture()
         {
             Caller.SetPort(Caller.MissingPort);
             ApiClass ongo = new ApiClass(new RequestBody("RPOS7", "1.15", "2", "INV001", "", false));
             Assert.Equal("<STXN>2|INV001|115<ETXN>", ongo.getRequestString("2"));
+
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                ongo = new ApiClass(new RequestBody("RPOS7", "1.15", "2", "INV001", "", false));
+                Assert.Equal("<STXN>2|INV001|115<ETXN>", ongo.getRequestString("2"));
+
+                JObject input = JObject.Parse(Caller.Input("0", "2"));
+                input["Amount"] = 1.15;
+                OngoIntegrationClass caller = new OngoIntegrationClass();
+                caller.PerformTransaction(input.ToString());
+                Assert.Equal("115", caller.requestBody.amount);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

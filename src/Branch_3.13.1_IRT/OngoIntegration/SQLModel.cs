@@ -1,5 +1,8 @@
 using System;
+using System.Configuration;
 using System.Data.SqlClient;
+using System.IO;
+using System.Reflection;
 
 namespace OngoIntegration
 {
@@ -51,7 +54,8 @@ namespace OngoIntegration
                 {
                     fetchDBName = AudDbName;
                 }
-                connectionString = "Data Source=.\\gft;Initial Catalog=" + fetchDBName + ";User id=sa;Password=YOUR_DB_PASSWORD;";
+                KeyValueConfigurationCollection appSettings = ConfigurationManager.OpenMappedMachineConfiguration(new ConfigurationFileMap(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "OngoIntegration.config"))).AppSettings.Settings;
+                connectionString = "Data Source=.\\gft;Initial Catalog=" + fetchDBName + ";User id=" + appSettings["dbUser"].Value + ";Password=" + appSettings["dbPassword"].Value + ";";
                 using (SqlConnection conn = new SqlConnection(connectionString))
                 {
                     using (SqlCommand command = new SqlCommand(query, conn))

@@ -124,6 +124,7 @@ namespace OngoIntegration
                     if (failedCount > 20)
                     {
                         port.Close();
+                        respJO = new JObject(new JProperty("status", "failure"), new JProperty("reason", "Response not yet received from ONGO device"), new JProperty("message", new JObject(new JProperty("error", "Response not yet received from ONGO device"))));
                         break;
                     }
                 }
@@ -135,25 +136,33 @@ namespace OngoIntegration
 
         private  void sp_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            response = "";
-
-            while (!response.ToLower().Contains(END_TRANSACTION.ToLower()))
-            {
-                response += port.ReadExisting().ToString();
-            }
-            
-            log("ONGO response : " + response);
+            string received = "";
 
             try
             {
-                respJO = parseResponse(response.Trim(), requestType);
+                while (!received.ToLower().Contains(END_TRANSACTION.ToLower()))
+                {
+                    received += port.ReadExisting().ToString();
+                }
+            }
+            catch (Exception ex)
+            {
+                // The port was closed or failed before the end marker: the waiting side gives the result.
+                return;
+            }
+            
+            log("ONGO response : " + received);
+
+            try
+            {
+                respJO = parseResponse(received.Trim(), requestType);
                 port.Close();
             }
             catch (Exception ex)
             {
                 respJO = new JObject(new JProperty("status", "failure"), new JProperty("reason", ex.Message ), new JProperty("message", new JObject(new JProperty("error", ex.Message))));
             }
-
+            response = received;
         }
 
         public JObject parseResponse(string res, string type)

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Threading;
 using System.Windows;
 using Newtonsoft.Json;
@@ -10,7 +11,7 @@ namespace OngoIntegration
     {
         public RequestBody requestBody { get; set; }
         public SQLModel sqlmodel;
-        private static Boolean Notclosed = true;
+        private static volatile Boolean Notclosed = true;
         private static JObject res;
 
         public OngoIntegrationClass()
@@ -28,7 +29,7 @@ namespace OngoIntegration
 
                 string prdName = jo.SelectToken("ProductName").ToString();
                 sqlmodel = new SQLModel(prdName);
-                string amt = jo.SelectToken("Amount").ToString();
+                string amt = ((JValue)jo.SelectToken("Amount")).ToString(CultureInfo.InvariantCulture);
                 string tranType = jo.SelectToken("TransactionType").ToString();
                 string isUserInterFace = jo.SelectToken("isUI").ToString();
                 string invoiceNo = jo.SelectToken("Pos_ref_no").ToString();
@@ -68,7 +69,7 @@ namespace OngoIntegration
                     t.SetApartmentState(ApartmentState.STA);
                     t.Start();
                     
-                    while(Notclosed);
+                    while(Notclosed) Thread.Sleep(100);
                     
                 }
             }

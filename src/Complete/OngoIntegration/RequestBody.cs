@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace OngoIntegration
 {
@@ -16,7 +17,7 @@ namespace OngoIntegration
         public RequestBody(string prdName, string amt, string transtype, string invoiceNo, string refundId, Boolean IsUI)
         {
             productname = prdName;
-            amount = (double.Parse(amt) * 100).ToString("G15");
+            amount = (double.Parse(amt, CultureInfo.InvariantCulture) * 100).ToString("G15", CultureInfo.InvariantCulture);
             transType = transtype;
             this.invoiceNo = invoiceNo;
             this.refundId = refundId;
