@@ -2,8 +2,9 @@
 """Stand-in for the ONGO terminal (a Datecs card device on a serial port), so the library can be tried without one.
 
 It opens a pseudo-terminal, links its device at the path given as the argument, prints that path and answers
-each <STXN>type|fields<ETXN> request with one <STXN>answer<ETXN>. Every card is the same test card and every
-sale is approved; it remembers the sales for refunds, lookups (type 8) and the settlement reports.
+each <STXN>type|fields<ETXN> request with one <STXN>answer<ETXN>, half a second later. Every card is the same
+test card and every sale is approved; it remembers the sales for refunds, lookups (type 8) and the settlement
+reports.
 It runs until it is ended (Ctrl+C or a kill). With a second argument, SECONDS, it sends each answer in two parts
 that many seconds apart, as a slow line can.
 """
@@ -66,6 +67,7 @@ def main():
                 request, _, pending = pending.partition(b"<ETXN>")
                 request = request.decode("ascii", "replace").split("<STXN>")[-1]
                 reply = ("<STXN>" + answer(request) + "<ETXN>").encode("ascii")
+                time.sleep(0.5)  # a terminal answers only once the request has crossed its 9600-baud line
                 if pause:
                     os.write(master, reply[:len(reply) // 2])
                     time.sleep(pause)
