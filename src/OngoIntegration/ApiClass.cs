@@ -47,21 +47,19 @@ namespace OngoIntegration
 
         private string getComFromConfig()
         {
-            Configuration rootwebconfig1 = ConfigurationManager.OpenMappedMachineConfiguration(new ConfigurationFileMap(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "OngoIntegration.config")));
-            KeyValueConfigurationCollection appSettings = rootwebconfig1.AppSettings.Settings;
-            string portNo = appSettings["portNo"].Value;
-            return portNo;
+            KeyValueConfigurationCollection appSettings = ConfigurationManager.OpenMappedMachineConfiguration(new ConfigurationFileMap(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "OngoIntegration.config"))).AppSettings.Settings;
+            return appSettings["portNo"].Value;
         }
 
         private static string GetComOfDevice()
         {
-            SelectQuery p = new SelectQuery("Select * from Win32_SerialPort");
-            ManagementObjectSearcher mos1 = new ManagementObjectSearcher(p);
-            foreach (ManagementObject j in mos1.Get())
+            SelectQuery query = new SelectQuery("Select * from Win32_SerialPort");
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
+            foreach (ManagementObject serialPort in searcher.Get())
             {
-                if (j["Description"].ToString().ToUpper().Equals("DATECS VIRTUAL SERIAL PORT"))
+                if (serialPort["Description"].ToString().ToUpper().Equals("DATECS VIRTUAL SERIAL PORT"))
                 {
-                    return j["DeviceID"].ToString();
+                    return serialPort["DeviceID"].ToString();
                 }
             }
             return "";

@@ -41,16 +41,16 @@ namespace OngoIntegration
             btnPay.Focus();
         }
 
-        private void worker_RunWorkerCompleted(object sender1, RunWorkerCompletedEventArgs e1)
+        private void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            if (e1.Cancelled)
+            if (e.Cancelled)
             {
                 setResultAndClose(false, defaultResult[0]);
             }
             Window.GetWindow(this).Close();
         }
 
-        private void worker_DoWork(object sender1, DoWorkEventArgs e1)
+        private void worker_DoWork(object sender, DoWorkEventArgs e)
         {
             ApiClass.response = "";
             ApiClass ongo = null;
@@ -64,7 +64,7 @@ namespace OngoIntegration
                         Thread.Sleep(5000);
                         if (worker.CancellationPending)
                         {
-                            e1.Cancel = true;
+                            e.Cancel = true;
                             return;
                         }
                         if (ApiClass.response.Length > 0)
