@@ -140,7 +140,7 @@ namespace OngoIntegration
             {
                 while (!received.ToLower().Contains(END_TRANSACTION.ToLower()))
                 {
-                    received += port.ReadExisting().ToString();
+                    received += port.ReadExisting();
                 }
             }
             catch (Exception ex)
@@ -326,10 +326,6 @@ namespace OngoIntegration
                 logs.info(msg);
             }
             catch (Exception e)
-            {
-
-            }
-            finally
             {
 
             }

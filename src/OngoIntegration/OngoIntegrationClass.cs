@@ -36,7 +36,7 @@ namespace OngoIntegration
                 string refundId = jo.SelectToken("RefundId").ToString();
                 requestBody = new RequestBody(prdName, amt, tranType,invoiceNo, refundId, Convert.ToBoolean( isUserInterFace));
 
-                if (isUserInterFace.ToString().ToUpper() == "FALSE")
+                if (isUserInterFace.ToUpper() == "FALSE")
                 {
                     try
                     {
@@ -53,10 +53,6 @@ namespace OngoIntegration
                         res["reason"] = ex.Message;
                         res["message"] = new JObject(new JProperty("error", ex.Message));
                         ApiClass.respJO = res;
-                    }
-                    finally
-                    {
-
                     }
 
                     ApiClass.log(ApiClass.respJO.ToString());
@@ -78,7 +74,7 @@ namespace OngoIntegration
                 res["status"] = "failure";
                 res["reason"] = e.Message;
                 res["message"] = new JObject(new JProperty("error", e.Message));
-                return res.ToString(); ;
+                return res.ToString();
             }
 
             ApiClass.log(res.ToString());
