@@ -47,8 +47,13 @@ namespace OngoIntegration
 
         private string getComFromConfig()
         {
-            KeyValueConfigurationCollection appSettings = ConfigurationManager.OpenMappedMachineConfiguration(new ConfigurationFileMap(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "OngoIntegration.config"))).AppSettings.Settings;
-            return appSettings["portNo"].Value;
+            return getAppSettings()["portNo"].Value;
+        }
+
+        // The appSettings of OngoIntegration.config, beside the assembly.
+        internal static KeyValueConfigurationCollection getAppSettings()
+        {
+            return ConfigurationManager.OpenMappedMachineConfiguration(new ConfigurationFileMap(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "OngoIntegration.config"))).AppSettings.Settings;
         }
 
         private static string GetComOfDevice()

@@ -1,8 +1,6 @@
 using System;
 using System.Configuration;
 using System.Data.SqlClient;
-using System.IO;
-using System.Reflection;
 
 namespace OngoIntegration
 {
@@ -54,7 +52,7 @@ namespace OngoIntegration
                 {
                     fetchDBName = AudDbName;
                 }
-                KeyValueConfigurationCollection appSettings = ConfigurationManager.OpenMappedMachineConfiguration(new ConfigurationFileMap(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "OngoIntegration.config"))).AppSettings.Settings;
+                KeyValueConfigurationCollection appSettings = ApiClass.getAppSettings();
                 connectionString = "Data Source=.\\gft;Initial Catalog=" + fetchDBName + ";User id=" + appSettings["dbUser"].Value + ";Password=" + appSettings["dbPassword"].Value + ";";
                 using (SqlConnection conn = new SqlConnection(connectionString))
                 {
